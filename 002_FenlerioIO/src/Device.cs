@@ -324,7 +324,7 @@ namespace Fenlerio.IO
 									product = (ushort)(DeviceInfo.ProductID & 0xFF00);
 									foreach (EnumFilter ef in Filters) {
 										if (ef.FilterAction == EnumFilter.FilterActionEnum.ExcludeDevs) {
-											if (ef.FilterTarget == EnumFilter.FilterTargetEnum.ProdClass) {
+											if (ef.FilterTarget == EnumFilter.FilterTargetEnum.FilterByDeviceClass) {
 												if (ef.Tokens.Contains(product)) {
 													hasMatch = false;
 													break;
@@ -338,7 +338,7 @@ namespace Fenlerio.IO
 											}
 										}
 										else {
-											if (ef.FilterTarget == EnumFilter.FilterTargetEnum.ProdClass) {
+											if (ef.FilterTarget == EnumFilter.FilterTargetEnum.FilterByDeviceClass) {
 												if (ef.Tokens.Contains(product)) {
 													isIncluded = true;
 												}

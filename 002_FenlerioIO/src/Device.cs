@@ -313,9 +313,9 @@ namespace Fenlerio.IO
 
 						if (iResult != 0) {
 							IntPtr pDevicePath =
-								(IntPtr)((int)deviceInterfaceDetailPtr + Marshal.SizeOf(typeof(int)));
+								(IntPtr)((long)deviceInterfaceDetailPtr + Marshal.SizeOf(typeof(int)));
 							string devPath =
-								Marshal.PtrToStringAuto(pDevicePath);
+								Marshal.PtrToStringUni(pDevicePath);
 
 							if (this.Open(devPath)) {
 								if (Filters.Count > 0) {

@@ -242,8 +242,7 @@ namespace Fenlerio.Instrument.IO
 				// segments, is not reassembled here.
 				byte[] buf = new byte[DEFAULT_BUFFER_SIZE];
 				IAsyncResult recvResult = m_Instr.BeginReceive(buf, 0, buf.Length, SocketFlags.None, null, null);
-				// A timeout leaves result as IoSuccess with rx null, so callers must test rx as
-				// well as the result.
+				// On timeout the receive is left pending and IoTimeout is returned, as in Write.
 				if (recvResult.AsyncWaitHandle.WaitOne(m_Timeout))
 				{
 					int nRead = m_Instr.EndReceive(recvResult);
@@ -261,6 +260,10 @@ namespace Fenlerio.Instrument.IO
 					{
 						rx[i] = buf[i];
 					}
+				}
+				else
+				{
+					result = IoResultEnum.IoTimeout;
 				}
 			}
 			catch

@@ -437,7 +437,7 @@ namespace Fenlerio.Instrument.IO
 									uint.TryParse(toks[4], out uptime);
 								}
 
-								result.Add(new InstrDesc(owner, loc_str, name, type, serial, uptime));
+								result.Add(new InstrDesc(owner, loc_str, name, serial, type, uptime));
 							}
 						}
 					}

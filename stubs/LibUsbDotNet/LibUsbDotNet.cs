@@ -228,6 +228,7 @@ namespace LibUsbDotNet
 	{
 		private const string LIB = "libusb-1.0.so.0";
 		internal const int LIBUSB_ERROR_NO_DEVICE = -4;
+		private static readonly object s_Lock = new object();
 		private static IntPtr s_Context;
 
 		[DllImport(LIB)] private static extern int libusb_init(out IntPtr ctx);
@@ -248,7 +249,7 @@ namespace LibUsbDotNet
 		/// </summary>
 		internal static bool WithDevice(byte bus, byte address, Func<IntPtr, bool> action)
 		{
-			lock (typeof(LibUsb))
+			lock (s_Lock)
 			{
 				if (s_Context == IntPtr.Zero && libusb_init(out s_Context) != 0)
 					return false;

@@ -25,6 +25,13 @@ public class DeviceChooserTests
 		return Tree.Nodes.Find(path, true).Single();
 	}
 
+	/// <summary>Selects the node, then double-clicks it as the toolkit reports a double-click.</summary>
+	private void DoubleClick(TreeNode node)
+	{
+		Tree.SelectedNode = node;
+		Dialogs.Raise(Tree, "OnNodeMouseDoubleClick", new TreeNodeMouseClickEventArgs(node, MouseButtons.Left, 2, 0, 0));
+	}
+
 	private string[] Details()
 	{
 		return Dialogs.Find<ListView>(m_Chooser, "deviceDetails").Items.Cast<ListViewItem>()
@@ -85,15 +92,10 @@ public class DeviceChooserTests
 		DialogResult result = Dialogs.Show(m_Chooser, m_Messages,
 			() =>
 			{
-				Tree.SelectedNode = Device(DeviceTests.LdmPath).Parent;
-				Dialogs.Raise(Tree, "OnNodeMouseDoubleClick", new TreeNodeMouseClickEventArgs(Tree.SelectedNode, MouseButtons.Left, 2, 0, 0));
+				DoubleClick(Device(DeviceTests.LdmPath).Parent);
 				Assert.False(m_Chooser.IsDeviceSelected);
 			},
-			() =>
-			{
-				Tree.SelectedNode = Device(DeviceTests.LdmPath);
-				Dialogs.Raise(Tree, "OnNodeMouseDoubleClick", new TreeNodeMouseClickEventArgs(Tree.SelectedNode, MouseButtons.Left, 2, 0, 0));
-			});
+			() => DoubleClick(Device(DeviceTests.LdmPath)));
 
 		Assert.Equal(DialogResult.OK, result);
 		Assert.True(m_Chooser.IsDeviceSelected);

@@ -15,8 +15,8 @@ public class DiscoveryAndUsbTests
 		IInstrInfo[] found = new NetController().Enumerate().OrderBy(i => i.Path).ToArray();
 
 		Assert.Equal(addresses.Select(a => "NET:" + a), found.Select(i => i.Path));
-		Assert.Equal(new[] { "QCL1500 QA150042 Network NET", "QCL2000 QB200007 Network NET" },
-			found.Select(i => string.Join(" ", i.Model, i.Serial, i.ControllerName, i.ControllerID)));
+		Assert.Equal(new[] { "QCL1500 QA150042 ClassQCLDriver Network NET", "QCL2000 QB200007 ClassQCLDriver Network NET" },
+			found.Select(i => string.Join(" ", i.Model, i.Serial, i.InstrClass, i.ControllerName, i.ControllerID)));
 		foreach (IInstrInfo info in found)
 		{
 			Instrument instrument = new Instrument();

@@ -95,6 +95,7 @@ public class InstrumentChooserTests
 
 		Assert.Equal(new[] { "No Selection" }, m_Messages);
 		Assert.Equal(DialogResult.Cancel, result);
+		Assert.Equal(Chooser.CtrlEnum.CtrlNone, m_Chooser.SelectedController);
 	}
 
 	[Fact]

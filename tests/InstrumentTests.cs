@@ -1,6 +1,8 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using Fenlerio.Instrument.IO;
 using Fenlerio.StandIn;
 using Xunit;
@@ -55,7 +57,7 @@ public class InstrumentTests : IDisposable
 	}
 
 	[Fact]
-	public void OpenExRefusesAnUnknownPrefixAndAPortWithNothingListening()
+	public void OpenRefusesWhatItCannotOpenAndLeavesTheInstrumentUsable()
 	{
 		TcpListener unused = new TcpListener(IPAddress.Loopback, 0);
 		unused.Start();
@@ -66,6 +68,8 @@ public class InstrumentTests : IDisposable
 		Assert.False(m_Instrument.OpenEx("NET:127.0.0.1:" + port));
 		Assert.False(m_Instrument.OpenEx("NET:127.0.0.1:" + m_StandIn.Port + ":1"));
 		Assert.False(m_Instrument.IsOpen);
+		Assert.Throws<NullReferenceException>(() => m_Instrument.Open<NetController>(null));
+		Assert.True(Task.Run(() => m_Instrument.OpenEx(Path)).Result);
 	}
 
 	[Fact]
@@ -82,7 +86,9 @@ public class InstrumentTests : IDisposable
 		Assert.True(m_Instrument.Query("set", out real));
 		Assert.Equal(0.5, real);
 		Assert.True(m_Instrument.Query("delay", 1234.5));
-		Assert.Equal("1,234.500000", m_StandIn.Get("delay"));
+		Assert.Equal("1234.500000", m_StandIn.Get("delay"));
+		Assert.True(m_Instrument.Query("delay", out real));
+		Assert.Equal(1234.5, real);
 
 		Assert.True(m_Instrument.Query("lde", true));
 		Assert.Equal("1", m_StandIn.Get("lde"));
@@ -139,7 +145,7 @@ public class InstrumentTests : IDisposable
 	}
 
 	[Fact]
-	public void AnInstrumentThatNeverAnswersTimesOut()
+	public void AReadThatTimesOutSaysSoAndTheLateAnswerIsReadNext()
 	{
 		TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
 		silent.Start();
@@ -148,6 +154,11 @@ public class InstrumentTests : IDisposable
 		string text;
 		Assert.False(m_Instrument.Query("model", out text));
 		Assert.Equal(IoResultEnum.IoTimeout, m_Instrument.LastIoError);
+
+		silent.AcceptSocket().Send(Encoding.ASCII.GetBytes("@0:?model:QCL1500\n"));
+		byte[] late;
+		Assert.Equal(IoResultEnum.IoSuccess, m_Instrument.Controller.Read(out late));
+		Assert.Equal("@0:?model:QCL1500", Encoding.ASCII.GetString(late));
 		silent.Stop();
 	}
 }

@@ -86,7 +86,12 @@ namespace Fenlerio.Instrument.IO
 		public CtrlEnum SelectedController {
 			get 
 			{
-				if ( this.m_Path.StartsWith( "NET" ) )
+				// m_Path stays null when the dialog closed without a selection.
+				if ( this.m_Path == null )
+				{
+					return ( CtrlEnum.CtrlNone );
+				}
+				else if ( this.m_Path.StartsWith( "NET" ) )
 				{
 					return ( CtrlEnum.CtrlNetwork );
 				}

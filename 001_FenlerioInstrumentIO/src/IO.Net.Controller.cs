@@ -26,6 +26,7 @@ namespace Fenlerio.Instrument.IO
 		protected string m_Path;
 		protected Socket m_Instr;
 		protected IPEndPoint m_RemoteEP;
+		protected IAsyncResult m_PendingRead;
 
 		//path format is ID:host[:port]
 		protected bool m_ParsePath(string pth, out IPAddress addr, out int port)
@@ -241,7 +242,11 @@ namespace Fenlerio.Instrument.IO
 				// One receive of at most 64 bytes; a longer reply, or one split across TCP
 				// segments, is not reassembled here.
 				byte[] buf = new byte[DEFAULT_BUFFER_SIZE];
-				IAsyncResult recvResult = m_Instr.BeginReceive(buf, 0, buf.Length, SocketFlags.None, null, null);
+				// A receive left pending by a Read that timed out is waited on again, so a late
+				// reply is not lost; its buffer is the receive's state.
+				IAsyncResult recvResult = m_PendingRead ?? m_Instr.BeginReceive(buf, 0, buf.Length, SocketFlags.None, null, buf);
+				buf = (byte[])recvResult.AsyncState;
+				m_PendingRead = null;
 				// On timeout the receive is left pending and IoTimeout is returned, as in Write.
 				if (recvResult.AsyncWaitHandle.WaitOne(m_Timeout))
 				{
@@ -263,6 +268,7 @@ namespace Fenlerio.Instrument.IO
 				}
 				else
 				{
+					m_PendingRead = recvResult;
 					result = IoResultEnum.IoTimeout;
 				}
 			}
@@ -314,15 +320,12 @@ namespace Fenlerio.Instrument.IO
 		{
 			if (m_Instr != null)
 			{
-				if (m_Instr.Connected)
-				{
-					m_Instr.Close();
-				}
+				m_Instr.Close();
 				m_Instr = null;
 			}
-			// Safe to call repeatedly; a socket that never connected is dropped without calling
-			// Close on it.
+			// Safe to call repeatedly; a socket that never connected is closed too.
 			m_RemoteEP = null;
+			m_PendingRead = null;
 		}
 
 		/// <summary>
@@ -437,7 +440,12 @@ namespace Fenlerio.Instrument.IO
 									uint.TryParse(toks[4], out uptime);
 								}
 
-								result.Add(new InstrDesc(owner, loc_str, name, serial, type, uptime));
+								// The type is the instrument class code; a type that is not a number
+								// gives ClassNone. The answer holds no version, and the uptime has
+								// no place in the description.
+								uint instrClass;
+								uint.TryParse(type, out instrClass);
+								result.Add(new InstrDesc(owner, loc_str, name, serial, string.Empty, instrClass));
 							}
 						}
 					}

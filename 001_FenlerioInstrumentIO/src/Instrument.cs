@@ -164,6 +164,7 @@ namespace Fenlerio.Instrument.IO
             byte[] rspbytes = null;
 
             LastParseError = ParseErrorEnum.ParseOk;
+            LastEndCode = EndCodeEnum.RPC_OK;
 
             // Set to IoClosed first so a closed link reports that error. It is overwritten by the
             // write result when the link is open.
@@ -221,7 +222,7 @@ namespace Fenlerio.Instrument.IO
 
             if (endcode != (int)EndCodeEnum.RPC_OK)
             {
-                // LastEndCode is assigned only here, when the end code is not RPC_OK.
+                // Each exchange starts LastEndCode at RPC_OK; it changes only here.
                 LastEndCode = (EndCodeEnum)endcode;
                 return false;
             }
@@ -297,9 +298,9 @@ namespace Fenlerio.Instrument.IO
 
         public bool Query(string cmd, double arg)
         {
-            // "N6" adds group separators and six decimals in en-US format, so 1234.5 is sent as
-            // "1,234.500000".
-            return Query(cmd, arg.ToString("N6", m_Lang));
+            // "F6" gives six decimals in en-US format with no group separators, so 1234.5 is sent
+            // as "1234.500000" and reads back.
+            return Query(cmd, arg.ToString("F6", m_Lang));
         }
 
         public bool Query(string cmd, bool arg)
@@ -594,11 +595,16 @@ namespace Fenlerio.Instrument.IO
 
             bool success;
 
-            Controller = new TController();
+            try
+            {
+                Controller = new TController();
 
-            success = Controller.Open(ResourcePath);
-
-            m_IoLock.ReleaseMutex();
+                success = Controller.Open(ResourcePath);
+            }
+            finally
+            {
+                m_IoLock.ReleaseMutex();
+            }
 
             // Bounds are queried only after a successful open and after the lock is released, just
             // as any other caller would query.

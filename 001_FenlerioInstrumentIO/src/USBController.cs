@@ -177,7 +177,7 @@ namespace Fenlerio.Instrument.IO
 
         /// <summary>
         /// The reply uses the same framing as Write: byte 0 holds the length, and the copy stops at
-        /// a zero byte, a linefeed, or after that many bytes.
+        /// a zero byte, a linefeed, or after that many bytes less the linefeed.
         /// </summary>
         public IoResultEnum Read(out byte[] rx)
         {
@@ -207,7 +207,7 @@ namespace Fenlerio.Instrument.IO
                     
                     rx = new byte[size - 1];
 
-                    for (int z = 0; z < (size); z++)
+                    for (int z = 0; z < (size - 1); z++)
                     {
                         byte r = rawrx[i];
 

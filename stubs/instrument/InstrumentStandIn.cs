@@ -88,7 +88,7 @@ namespace Fenlerio.StandIn
 					Console.WriteLine("[udp] {0}", query);
 					if (query != "lorderel:who-are-you?")
 						continue;
-					string reply = string.Format("lorderel-whoami:{0}:{1}:{2}:{3}", Get("model"), Get("type"), Get("serial"),
+					string reply = string.Format("lorderel-whoami:{0}:{1}:{2}:{3}", Get("model"), Get("class"), Get("serial"),
 						(uint)(DateTime.Now - m_Started).TotalSeconds);
 					byte[] bytes = Encoding.ASCII.GetBytes(reply);
 					sender.Send(bytes, bytes.Length, new IPEndPoint(from.Address, DISCOVERY_REPLY_PORT));

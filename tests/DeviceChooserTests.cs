@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
@@ -122,5 +123,35 @@ public class DeviceChooserTests
 			() => devices = Tree.Nodes[0].Nodes.Cast<TreeNode>().SelectMany(f => f.Nodes.Cast<TreeNode>()).Select(d => d.Name).ToArray());
 
 		Assert.Equal(new[] { DeviceTests.TciPath }, devices);
+	}
+
+	[Fact]
+	public void WithoutDevicesNothingCanBeOpened()
+	{
+		string devices = Environment.GetEnvironmentVariable("LORDERELUSB_DEVICES");
+		string empty = System.IO.Path.GetTempFileName();
+		Environment.SetEnvironmentVariable("LORDERELUSB_DEVICES", empty + ".missing");
+		try
+		{
+			DialogResult result = Dialogs.Show(m_Chooser, m_Messages,
+				() =>
+				{
+					Assert.Empty(Tree.Nodes);
+					Assert.False(OpenButton.Enabled);
+					Environment.SetEnvironmentVariable("LORDERELUSB_DEVICES", empty);
+					Dialogs.Find<Button>(m_Chooser, "btnRefresh").PerformClick();
+					DoubleClick(Tree.Nodes.Cast<TreeNode>().Single());
+					Assert.False(OpenButton.Enabled);
+					Assert.False(m_Chooser.IsDeviceSelected);
+				},
+				() => Dialogs.Find<Button>(m_Chooser, "btnCancel").PerformClick());
+
+			Assert.Equal(DialogResult.Cancel, result);
+		}
+		finally
+		{
+			Environment.SetEnvironmentVariable("LORDERELUSB_DEVICES", devices);
+			System.IO.File.Delete(empty);
+		}
 	}
 }

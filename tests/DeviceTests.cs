@@ -9,6 +9,7 @@ public class DeviceTests
 	public const string LdmPath = @"\\?\usb#vid_1a45&pid_1001#ldm0042#{3a8db48f-e27d-49c9-a7a9-90cde2dbfc0e}";
 	public const string TcePath = @"\\?\usb#vid_1a45&pid_2105#tce0007#{3a8db48f-e27d-49c9-a7a9-90cde2dbfc0e}";
 	public const string TciPath = @"\\?\usb#vid_1a45&pid_3101#tci0311#{3a8db48f-e27d-49c9-a7a9-90cde2dbfc0e}";
+	public const string MutePath = @"\\?\usb#vid_1a45&pid_1002#ldm0099#{3a8db48f-e27d-49c9-a7a9-90cde2dbfc0e}";
 
 	public static EnumFilter Filter(EnumFilter.FilterActionEnum action, EnumFilter.FilterTargetEnum target, params ushort[] tokens)
 	{
@@ -45,12 +46,15 @@ public class DeviceTests
 			Products(Filter(include, byClass, 0x1000, 0x2100, 0x3100), Filter(exclude, byId, 0x2105)));
 		Assert.Equal(new ushort[] { 0x2105 },
 			Products(Filter(exclude, byClass, 0x3100), Filter(include, byId, 0x2105, 0x3101)));
+		Assert.Equal(new ushort[] { 0x1001, 0x3101 }, Products(Filter(exclude, byClass, 0x2100)));
 	}
 
 	[Fact]
 	public void OpenReadsTheIdentityAndCloseReleasesTheDevice()
 	{
 		Device device = new Device();
+		Assert.False(device.Open(MutePath));
+		Assert.False(device.IsDeviceOpen);
 		Assert.True(device.Open(TcePath));
 		Assert.False(device.Open(TciPath));
 

@@ -257,7 +257,7 @@ namespace Fenlerio.IO
             m_Classes.Add(0x0100, new DevClassInfo(0x0100, "Laser Diode Driver Components", IconEnum.IconProdLdd, IconEnum.IconProdLdd));
             m_Classes.Add(0x0200, new DevClassInfo(0x0200, "Temperature Controller Components", IconEnum.IconProdTc, IconEnum.IconProdTc));
             m_Classes.Add(0x1000, new DevClassInfo(0x1000, "Laser Diode Driver Modules", IconEnum.IconProdLdd, IconEnum.IconProdLdd));
-            m_Classes.Add(0x1100, new DevClassInfo(0x1100, "Temperature Controller Components", IconEnum.IconProdTc, IconEnum.IconProdTc));
+            m_Classes.Add(0x1100, new DevClassInfo(0x1100, "Temperature Controller Modules", IconEnum.IconProdTc, IconEnum.IconProdTc));
             m_Classes.Add(0x2000, new DevClassInfo(0x2000, "Laser Diode Driver Eval Boards", IconEnum.IconProdLdd, IconEnum.IconProdLdd));
             m_Classes.Add(0x2100, new DevClassInfo(0x2100, "Temperature Controller Eval Boards", IconEnum.IconProdTc, IconEnum.IconProdTc));
             m_Classes.Add(0x3000, new DevClassInfo(0x3000, "Laser Diode Driver Instruments", IconEnum.IconProdLdd, IconEnum.IconProdLdd));
@@ -333,6 +333,7 @@ namespace Fenlerio.IO
             }
             else
             {
+                this.btnOpen.Enabled = false;
                 return (false);
             }
             // Nothing is selected after the rebuild, so Open stays disabled until a device node is
@@ -347,9 +348,9 @@ namespace Fenlerio.IO
         private void deviceTree_AfterSelect(object sender, System.Windows.Forms.TreeViewEventArgs e)
         {
             this.deviceDetails.Items.Clear();
-            // Nodes without children are treated as devices. Class folders and the computer node
-            // have children, so selecting them disables Open.
-            if (e.Node.Nodes.Count == 0)
+            // Nodes without children are treated as devices. Class folders have children and the
+            // computer node has no parent, so selecting them disables Open.
+            if (e.Node.Nodes.Count == 0 && e.Node.Parent != null)
             {
                 DevInfo dev = null;
                 foreach (DevInfo d in this.m_Devices)
@@ -428,7 +429,7 @@ namespace Fenlerio.IO
         {
             // Only a leaf device node is opened. Setting DialogResult closes the modal form just
             // as the Open button does.
-            if (e.Node.FirstNode == null)
+            if (e.Node.FirstNode == null && e.Node.Parent != null)
             {
                 IsDeviceSelected = true;
                 DevicePath = this.deviceTree.SelectedNode.Name;

@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
 using System.Windows.Forms;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Fenlerio.IO
 {
@@ -320,7 +321,8 @@ namespace Fenlerio.IO
 							if (this.Open(devPath)) {
 								if (Filters.Count > 0) {
 									hasMatch = true;
-									isIncluded = false;
+									// With no include filter, every device that is not excluded is listed.
+									isIncluded = !Filters.Any(f => f.FilterAction == EnumFilter.FilterActionEnum.IncludeDevs);
 									product = (ushort)(DeviceInfo.ProductID & 0xFF00);
 									foreach (EnumFilter ef in Filters) {
 										if (ef.FilterAction == EnumFilter.FilterActionEnum.ExcludeDevs) {
@@ -409,6 +411,9 @@ namespace Fenlerio.IO
 					if (retv) {
 						m_DevInfo.DevicePath = DevPath;
 					}
+					else {
+						this.Close();
+					}
 				}
 			}
 			catch (IOException e) {
@@ -454,7 +459,7 @@ namespace Fenlerio.IO
 			cmd.optype = (uint)Pkt.OpType;
 			cmd.opcode = Pkt.OpCode;
 			cmd.data = Pkt.Data.Substring(0, Math.Min(0x10, Pkt.Data.Length));
-			cmd.data = cmd.data.PadRight(0x10-cmd.data.Length,(char)00);
+			cmd.data = cmd.data.PadRight(0x10,(char)00);
 			try {
 				IntPtr pCmd = Marshal.AllocHGlobal(CommandSize);
 				Marshal.StructureToPtr(cmd, pCmd, false);

@@ -1,7 +1,9 @@
 /* Stand-in for the LorderelUsb driver calls that Fenlerio.IO.Device makes to setupapi.dll and
  * kernel32.dll, built as libkernel32.so with libsetupapi.so beside it. Its devices come from the
  * data file named by LORDERELUSB_DEVICES, one device a line:
- * path|model|serial|firmware|product ID|description|channel names, comma-separated|password */
+ * path|model|serial|firmware|product ID|description|channel names, comma-separated|password[|mute]
+ * A mute device opens but never answers. Without a data file the driver's device class is not
+ * found, as when the driver is not installed. */
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -21,6 +23,7 @@ struct device {
 	unsigned product;
 	int channels;
 	char names[MAX_CHANNELS][DATA_SIZE];
+	int mute;
 };
 
 /* Device's LORDEREL_COMMAND (36 bytes) and LORDEREL_RESPONSE (40 bytes), packed on 4 bytes */
@@ -54,7 +57,8 @@ static int split(char *s, char sep, char **fields, int max)
 	return n;
 }
 
-static void load_devices(void)
+/* Returns 0 when there is no data file. */
+static int load_devices(void)
 {
 	const char *name = getenv("LORDERELUSB_DEVICES");
 	FILE *f = name ? fopen(name, "r") : NULL;
@@ -62,13 +66,14 @@ static void load_devices(void)
 
 	device_count = 0;
 	if (!f)
-		return;
+		return 0;
 	while (device_count < MAX_DEVICES && fgets(line, sizeof line, f)) {
-		char *fields[8];
+		char *fields[9];
 		struct device *d = &devices[device_count];
+		int n;
 
 		line[strcspn(line, "\r\n")] = 0;
-		if (line[0] == '#' || split(line, '|', fields, 8) < 8)
+		if (line[0] == '#' || (n = split(line, '|', fields, 9)) < 8)
 			continue;
 		memset(d, 0, sizeof *d);
 		snprintf(d->path, sizeof d->path, "%s", fields[0]);
@@ -78,6 +83,7 @@ static void load_devices(void)
 		d->product = (unsigned)strtoul(fields[4], NULL, 0);
 		copy_field(d->description, fields[5]);
 		copy_field(d->password, fields[7]);
+		d->mute = n > 8 && strcmp(fields[8], "mute") == 0;
 		if (fields[6][0]) {
 			char *names[MAX_CHANNELS];
 			d->channels = split(fields[6], ',', names, MAX_CHANNELS);
@@ -87,12 +93,12 @@ static void load_devices(void)
 		device_count++;
 	}
 	fclose(f);
+	return 1;
 }
 
 int32_t SetupDiGetClassDevsW(const void *guid, uint32_t enumerator, void *parent, int32_t flags)
 {
-	load_devices();
-	return 1;
+	return load_devices() ? 1 : -1;
 }
 
 uint32_t SetupDiEnumDeviceInterfaces(int32_t set, int32_t info, const void *guid, int32_t index,
@@ -203,7 +209,7 @@ int ReadFile(void *handle, void *buffer, uint32_t length, uint32_t *read, void *
 {
 	int i = device_of(handle);
 
-	if (i < 0 || !has_pending[i] || length < sizeof pending[i])
+	if (i < 0 || !has_pending[i] || devices[i].mute || length < sizeof pending[i])
 		return 0;
 	memcpy(buffer, &pending[i], sizeof pending[i]);
 	has_pending[i] = 0;

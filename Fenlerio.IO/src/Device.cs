@@ -182,12 +182,12 @@ namespace Fenlerio.IO
 			Packet productIdPacket = new Packet();
 			Packet descriptionPacket = new Packet();
 
-			serialNumberPacket.OpCode = 1;
-			modelNumberPacket.OpCode = 0;
-			firmwareRevisionPacket.OpCode = 2;
-			channelCountPacket.OpCode = 4;
-			productIdPacket.OpCode = 3;
-			descriptionPacket.OpCode = 6;
+			serialNumberPacket.OpCode = (uint)Packet.OpCodeBaseEnum.CmdSerial;
+			modelNumberPacket.OpCode = (uint)Packet.OpCodeBaseEnum.CmdModel;
+			firmwareRevisionPacket.OpCode = (uint)Packet.OpCodeBaseEnum.CmdFwVer;
+			channelCountPacket.OpCode = (uint)Packet.OpCodeBaseEnum.CmdChanCt;
+			productIdPacket.OpCode = (uint)Packet.OpCodeBaseEnum.CmdDevType;
+			descriptionPacket.OpCode = (uint)Packet.OpCodeBaseEnum.CmdDevDesc;
 
 			retv = Query(serialNumberPacket);
 			retv = retv && Query(modelNumberPacket);
@@ -200,28 +200,28 @@ namespace Fenlerio.IO
 				m_DevInfo = new DevInfo();
 				m_DevInfo.VendorID = LORDEREL_VENDOR_ID;
 
-				if (modelNumberPacket.EndCode == 0x00) {
+				if (modelNumberPacket.EndCode == (uint)Packet.EndCodeBaseEnum.ErrOk) {
 					m_DevInfo.ModelNumber = modelNumberPacket.Data;
 				}
 
-				if (serialNumberPacket.EndCode == 0x00) {
+				if (serialNumberPacket.EndCode == (uint)Packet.EndCodeBaseEnum.ErrOk) {
 					m_DevInfo.SerialNumber = serialNumberPacket.Data;
 				}
 
-				if (firmwareRevisionPacket.EndCode == 0x00) {
+				if (firmwareRevisionPacket.EndCode == (uint)Packet.EndCodeBaseEnum.ErrOk) {
 					m_DevInfo.FirmwareVersion = firmwareRevisionPacket.Data;
 				}
 
-				if (channelCountPacket.EndCode == 0x00) {
+				if (channelCountPacket.EndCode == (uint)Packet.EndCodeBaseEnum.ErrOk) {
 					m_DevInfo.ChannelCount = Convert.ToUInt16(channelCountPacket.Data);
 				}
 
 
-				if (productIdPacket.EndCode == 0x00) {
+				if (productIdPacket.EndCode == (uint)Packet.EndCodeBaseEnum.ErrOk) {
 					m_DevInfo.ProductID = Convert.ToUInt16(productIdPacket.Data);
 				}
 
-				if (descriptionPacket.EndCode == 0x00) {
+				if (descriptionPacket.EndCode == (uint)Packet.EndCodeBaseEnum.ErrOk) {
 					m_DevInfo.Description = descriptionPacket.Data;
 				}
 
@@ -229,11 +229,11 @@ namespace Fenlerio.IO
 
 				for (UInt32 i = 0; i < m_DevInfo.ChannelCount; i++) {
 					descriptionPacket = new Packet();
-					descriptionPacket.Channel = (UInt32)i + 1;
+					descriptionPacket.Channel = i + 1;
 					descriptionPacket.OpType = Packet.OpTypeEnum.TypeRead;
-					descriptionPacket.OpCode = 6;
+					descriptionPacket.OpCode = (uint)Packet.OpCodeBaseEnum.CmdDevDesc;
 					string channelName = "";
-					if (Query(descriptionPacket) && descriptionPacket.EndCode == 0x00) {
+					if (Query(descriptionPacket) && descriptionPacket.EndCode == (uint)Packet.EndCodeBaseEnum.ErrOk) {
 						channelName = descriptionPacket.Data.Trim();
 					}
 					m_DevInfo.ChannelNames[i] = channelName;
@@ -269,7 +269,7 @@ namespace Fenlerio.IO
 
 			bool retv = false;
 			int devno, n;
-			int myDevice;
+			int deviceInfoSet;
 			bool isDone = false;
 			bool hasMatch;
 			bool isIncluded;
@@ -282,16 +282,16 @@ namespace Fenlerio.IO
 			retv = false;
 
 			outList.Clear();
-			myDevice = SetupDiGetClassDevsW(ref GUID_CLASS_LORDEREL, 0, System.IntPtr.Zero,
+			deviceInfoSet = SetupDiGetClassDevsW(ref GUID_CLASS_LORDEREL, 0, System.IntPtr.Zero,
 				DIGCF_PRESENT | DIGCF_DEVICEINTERFACE);
-			if (myDevice != -1) {
+			if (deviceInfoSet != INVALID_HANDLE_VALUE) {
 				isDone = false;
 				devno = 0;
 				do {
 
 					interfaceData.cbSize = (UInt32)Marshal.SizeOf(interfaceData);
 					Int32 iResult =
-						(Int32)SetupDiEnumDeviceInterfaces(myDevice, 0, ref GUID_CLASS_LORDEREL,
+						(Int32)SetupDiEnumDeviceInterfaces(deviceInfoSet, 0, ref GUID_CLASS_LORDEREL,
 						 devno, interfaceData);
 					if (iResult == 0) {
 						isDone = true;
@@ -299,7 +299,7 @@ namespace Fenlerio.IO
 					else {
 						deviceInfoData.cbSize = (UInt32)Marshal.SizeOf(typeof(SP_DEVINFO_DATA));
 						n = 0;
-						SetupDiGetDeviceInterfaceDetailW(myDevice, interfaceData,
+						SetupDiGetDeviceInterfaceDetailW(deviceInfoSet, interfaceData,
 							System.IntPtr.Zero, 0, ref n, deviceInfoData);
 						int required;
 						IntPtr deviceInterfaceDetailPtr = Marshal.AllocHGlobal(n);
@@ -309,7 +309,7 @@ namespace Fenlerio.IO
 						Marshal.StructureToPtr(deviceInterfaceDetail, deviceInterfaceDetailPtr, false);
 						required = n;
 
-						iResult = SetupDiGetDeviceInterfaceDetailW(myDevice, interfaceData,
+						iResult = SetupDiGetDeviceInterfaceDetailW(deviceInfoSet, interfaceData,
 							deviceInterfaceDetailPtr, required, ref n, deviceInfoData);
 
 						if (iResult != 0) {
@@ -374,7 +374,7 @@ namespace Fenlerio.IO
 						devno++;
 					}
 				} while (!isDone);
-				SetupDiDestroyDeviceInfoList(myDevice);
+				SetupDiDestroyDeviceInfoList(deviceInfoSet);
 				retv = true;
 			}
 			return retv;
@@ -463,7 +463,7 @@ namespace Fenlerio.IO
 			try {
 				IntPtr pCmd = Marshal.AllocHGlobal(CommandSize);
 				Marshal.StructureToPtr(cmd, pCmd, false);
-				retv = WriteFile(hDevHandle.DangerousGetHandle(), pCmd, 36, ref n,
+				retv = WriteFile(hDevHandle.DangerousGetHandle(), pCmd, (uint)CommandSize, ref n,
 					System.IntPtr.Zero);
 				Marshal.FreeHGlobal(pCmd);
 			}
@@ -550,10 +550,10 @@ namespace Fenlerio.IO
 			Packet Pkt = new Packet();
 
 			bool retv = false;
-			Pkt.OpCode = 0x0E;
+			Pkt.OpCode = (uint)Packet.OpCodeBaseEnum.CmdPasswd;
 			Pkt.OpType = Packet.OpTypeEnum.TypeWrite;
 			Pkt.Data = Passwd;
-			if (Query(Pkt) && Pkt.EndCode == 0x00) {
+			if (Query(Pkt) && Pkt.EndCode == (uint)Packet.EndCodeBaseEnum.ErrOk) {
 				retv = true;
 			}
 			return retv;
@@ -563,7 +563,7 @@ namespace Fenlerio.IO
 		{
 			Packet Pkt = new Packet();
 
-			Pkt.OpCode = 0x0F;
+			Pkt.OpCode = (uint)Packet.OpCodeBaseEnum.CmdRevert;
 			Pkt.OpType = Packet.OpTypeEnum.TypeWrite;
 			return (Query(Pkt));
 		}

@@ -37,8 +37,7 @@ namespace Fenlerio.IO
 
 		public static string MakeClassKey(ushort dc)
 		{
-			string retv = string.Format("CLASS_{0:X4}", dc & 0xFF00);
-			return retv;
+			return string.Format("CLASS_{0:X4}", dc & 0xFF00);
 		}
 	}
 }

@@ -166,10 +166,9 @@ namespace Fenlerio.Instrument.IO
                 err = m_Out.Write(newtx, Timeout, out byteswritten);
                 ret = MapErrorCodeToIoResult(err, IoResultEnum.IoWriteError);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 ret = IoResultEnum.IoUnhandledException;
-                string s = "[USBController::Write]" + e.Message;
             }
 
             return ret;
@@ -220,10 +219,9 @@ namespace Fenlerio.Instrument.IO
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 ret = IoResultEnum.IoUnhandledException;
-                string s = "[USBController::Read]" + e.Message;
             }
 
             return ret;
